@@ -113,10 +113,9 @@ namespace Desk.Buchungsimport.PlugIn.Nexi
                 PaymentDatesString.Remove("PAYDATE");
                 PaymentDatesString.Remove(null);
 
-                BuchungsTransferObject btoEinzel = new BuchungsTransferObject();
-
                 foreach (DataNexi line in NexiZahlungen)
                 {
+                    BuchungsTransferObject btoEinzel = new BuchungsTransferObject();
                     DateTime dt;
 
                     if (!DateTime.TryParse(line.Ship, out dt))
@@ -136,7 +135,7 @@ namespace Desk.Buchungsimport.PlugIn.Nexi
 
                 string archivPath = Path.Combine(Path.GetDirectoryName(Filename), "Archiv");
                 if (!Directory.Exists(archivPath)) Directory.CreateDirectory(archivPath);
-                File.Move(Filename, archivPath + "\\" + Path.GetFileName(Filename));
+                File.Move(Filename, Path.Combine(archivPath, Path.GetFileName(Filename)));
                 return new ParseImportFileResult(ClearingBuchungsautomat.Sitzung, null, null);
             }
             catch (Exception ex)
