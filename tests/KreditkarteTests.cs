@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using Desk.Buchungsimport.ClearingBasic;
 using Desk.Buchungsimport.IPlugIn;
-using Desk.Buchungsimport.PlugIn.Nexi;
 using Xunit;
 
 namespace Desk.Buchungsimport.PlugIn.Nexi.Tests
