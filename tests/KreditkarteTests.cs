@@ -62,6 +62,16 @@ namespace Desk.Buchungsimport.PlugIn.Nexi.Tests
         }
 
         [Fact]
+        public void ArchiviertNebenGleichnamigerDatei()
+        {
+            Directory.CreateDirectory(Path.Combine(ordner, "Archiv"));
+            File.WriteAllText(Path.Combine(ordner, "Archiv", "Nexi.csv"), "");
+
+            Assert.Null(Importiere("1360", "Nexi.csv").Exception);
+            Assert.Equal(2, Directory.GetFiles(Path.Combine(ordner, "Archiv")).Length);
+        }
+
+        [Fact]
         public void MeldetFehlendesSachkontoOhneSitzung()
         {
             ParseImportFileResult ergebnis = Importiere("1361", "Nexi.csv");

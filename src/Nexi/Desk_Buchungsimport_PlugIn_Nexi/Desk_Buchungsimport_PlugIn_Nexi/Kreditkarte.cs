@@ -135,7 +135,9 @@ namespace Desk.Buchungsimport.PlugIn.Nexi
 
                 string archivPath = Path.Combine(Path.GetDirectoryName(Filename), "Archiv");
                 if (!Directory.Exists(archivPath)) Directory.CreateDirectory(archivPath);
-                File.Move(Filename, Path.Combine(archivPath, Path.GetFileName(Filename)));
+                string archivFile = Path.Combine(archivPath, Path.GetFileName(Filename));
+                if (File.Exists(archivFile)) archivFile = Path.Combine(archivPath, Path.GetFileNameWithoutExtension(Filename) + "_" + DateTime.Now.ToString("yyyyMMddHHmmssfff") + Path.GetExtension(Filename));
+                File.Move(Filename, archivFile);
                 return new ParseImportFileResult(ClearingBuchungsautomat.Sitzung, null, null);
             }
             catch (Exception ex)
