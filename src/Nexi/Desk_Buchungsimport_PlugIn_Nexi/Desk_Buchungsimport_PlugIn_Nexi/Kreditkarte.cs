@@ -106,12 +106,6 @@ namespace Desk.Buchungsimport.PlugIn.Nexi
                 NexiZahlungen = cc.Read<DataNexi>(Filename, inputFileDescription).Skip(3).ToList();
 
                 ClearingBuchungsautomat.Init(parseCase, Filename, Name, settings.SitzungName);
-                
-                // get distinct Payment Dates
-
-                var PaymentDatesString = NexiZahlungen.Select(c => c.PAYDATE).Distinct().ToList();
-                PaymentDatesString.Remove("PAYDATE");
-                PaymentDatesString.Remove(null);
 
                 foreach (DataNexi line in NexiZahlungen)
                 {
