@@ -144,10 +144,7 @@ namespace Desk.Buchungsimport.PlugIn.Nexi
 
         private void bucheCapture(BuchungsTransferObject Buchung, DataNexi line)
         {
-            int intPeriode = 0;
-            
-
-            intPeriode = BasicTools.Date2Periode(Convert.ToDateTime(line.PAYDATE));
+            int intPeriode = BasicTools.Date2Periode(Convert.ToDateTime(line.PAYDATE));
             ClearingBuchung.BelegInfo belID = BasicTools.GetBelIDByOrderID(line.TransactionID, TransactionIDFieldName);
 
             Buchung.SitzungsName = this.settings.SitzungName;
