@@ -187,9 +187,7 @@ namespace Desk.Buchungsimport.PlugIn.Nexi
                 if (string.IsNullOrEmpty(BasicTools.GetOPNummer(belID.FibuTan)))
                 {
                     //OPs neu anlegen
-                    Buchung.OPNummer = belID.BelegnummerFormatiert;
-                    Buchung.OPBetrag = Convert.ToDecimal(Buchung.Betrag);
-                    Buchung.OPNummer = belID.BelegnummerFormatiert;
+                    Buchung.OPBetrag = Buchung.Betrag;
                     Buchung.OPInkassoart = this.settings.OPInkassoart;
                     Buchung.OPFaelligkeit = System.DateTime.Now;
                     Buchung.OPDatum = System.DateTime.Now;
